@@ -1,0 +1,26 @@
+using Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.Database;
+using Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.Timelines;
+using Oblatix.CyveTor.Server.DatabaseMigration.Config;
+
+namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.Setup;
+
+/// <summary>
+/// Form values for the setup page: server URL, data folder and the account the client logs on as.
+/// </summary>
+public class SetupPostViewModel
+{
+    public string ServerUrl { get; set; }
+    public string DataFolderOption { get; set; }
+    public string DataFolder { get; set; }
+    public string LogOnAs { get; set; }
+    public string ClientUsername { get; set; }
+    public string ClientPassword { get; set; }
+    /// <summary>
+    /// False means the stored client password is kept instead of ClientPassword.
+    /// </summary>
+    public bool UpdateClientPassword { get; set; }
+    public bool UpdatePassword { get; set; }
+    public bool LogOnAsFollowingMtAuth { get; set; }
+    public string ClientUsernameMtAuth { get; set; }
+    public bool SendAsFollowingUser { get; set; }    
+}
