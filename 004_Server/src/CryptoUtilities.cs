@@ -8,7 +8,6 @@ using System.Text;
 using System.ComponentModel;
 using System.ComponentModel.Design;
 using System.Reflection;
-using System.ServiceProcess;
 using System.Globalization;
 using System.Runtime.InteropServices;
 

@@ -18,20 +18,20 @@ internal class WebCatApiKeyHashProvider : IWebCatApiKeyProvider
     {
         var licenseInfo = _licenseProvider.GetLicenseInfo();
         // A missing or expired license yields no key at all.
-        if (licenseInfo == null || licenseInfo.State.IsExpired)
+        if (licenseInfo == null || !licenseInfo.Trial.IsActive)
         {
             return null;
         }
 
         // Free licenses have no license key of their own, so a signed tag derived from the
         // database's age stands in for it.
-        if (licenseInfo.License.Type == LicenseType.Free)
+        if (licenseInfo.License.Kind == LicenseKind.None)
         {
             return await _documentVersionSigner.GetVersionTagAsync();
         }
 
         // Non-free licenses send a Base64 MD5 digest of the license key rather than the key
         // itself.
-        return Convert.ToBase64String(_md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(licenseInfo.License.Key)));
+        return Convert.ToBase64String(_md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(licenseInfo.License.SecretPart)));
     }
 }

@@ -17,7 +17,7 @@ public class WhatsNewStartupService : IStartupService
 	public Task<StartupServiceStartResult> StartAsync(CancellationToken cancellationToken)
 	{
 		_userSavedObserver.Start();
-		return Task.FromResult(StartupServiceStartResult.Started);
+		return Task.FromResult(StartupServiceStartResult.Success);
 	}
 
 	public Task StopAsync(CancellationToken cancellationToken)

@@ -160,6 +160,9 @@ public class TagCombinationListDatabase : IDocumentDatabase
         }
     }
     
+    public Task DeleteByUserAsync(int userId, CancellationToken cancellationToken = default) =>
+        _documentDatabase.DeleteAsync<TagCombinationListDocument>(DocumentQuery.All.WithOwners(userId.ToString()), cancellationToken);
+
     public void Configure()
     {
         _documentDatabase.Configure<TagCombinationListDocument>(

@@ -1,3 +1,4 @@
+using Oblatix.CyveTor.Plugins.TagCombinationsStore;
 using Oblatix.CyveTor.Server.Plugins.TagCombinationsStore.Models;
 using Oblatix.CyveTor.Shared.Json;
 

@@ -1,3 +1,4 @@
+using Oblatix.CyveTor.Plugins.TagCombinationsStore;
 using Oblatix.CyveTor.Shared.Plugins;
 using Microsoft.Extensions.DependencyInjection;
 

@@ -162,7 +162,7 @@ public class PersonalDailyReportMailBuilder
 			yield return MailAttachmentHelper.ChevronRightMjml;
 		}
 
-		if (dailyComparison.CurrentOvertimeComparison == ComparisonResult.Less || dailyComparison.CurrentTimeAtWorkComparison == ComparisonResult.Less || dailyComparison.CurrentActiveTimeComparison == ComparisonResult.Less || dailyComparison.CurrentStartedComparison == ComparisonResult.Less || dailyComparison.CurrentEndedComparison == ComparisonResult.Less || dailyComparison.CurrentWorkPlaceComparison == ComparisonResult.Less)
+		if (dailyComparison.CurrentOvertimeComparison == ComparisonResult.Smaller || dailyComparison.CurrentTimeAtWorkComparison == ComparisonResult.Smaller || dailyComparison.CurrentActiveTimeComparison == ComparisonResult.Smaller || dailyComparison.CurrentStartedComparison == ComparisonResult.Smaller || dailyComparison.CurrentEndedComparison == ComparisonResult.Smaller || dailyComparison.CurrentWorkPlaceComparison == ComparisonResult.Smaller)
 		{
 			yield return MailAttachmentHelper.ChevronLeftMjml;
 		}

@@ -22,7 +22,7 @@ public class PrimaryTeamsStartupService : IStartupService
         _primaryTeamUpdaterScheduler.Schedule(TimeSpan.FromSeconds(10));
         _primaryTeamSavedObserver.Start();
 
-        return Task.FromResult(StartupServiceStartResult.Succeeded);
+        return Task.FromResult(StartupServiceStartResult.Success);
     }
 
     public async Task StopAsync(CancellationToken cancellationToken)

@@ -2,7 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 using Oblatix.CyveTor.Shared.Logging;
 using Oblatix.CyveTor.Shared.Profiling;
 using Oblatix.CyveTor.Shared.Users;
-using Oblatix.CyveTor.Shared.Utils;
 using Oblatix.CyveTor.Shared.Windows;
 using Microsoft.Extensions.Logging;
 

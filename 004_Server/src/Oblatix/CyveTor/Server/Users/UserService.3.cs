@@ -1,39 +1,15 @@
 using Autofac;
-using Oblatix.CyveTor.Server.AI.Chat;
-using Oblatix.CyveTor.Server.Communication;
-using Oblatix.CyveTor.Server.Console;
-using Oblatix.CyveTor.Server.Controllers.WebSite.AI.Chat;
-using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Usage;
-using Oblatix.CyveTor.Server.Cryptography;
 using Oblatix.CyveTor.Server.Database;
 using Oblatix.CyveTor.Server.Database.Locking;
 using Oblatix.CyveTor.Server.Filters.WebSite;
 using Oblatix.CyveTor.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.CyveTor.Server.Licensing;
-using Oblatix.CyveTor.Server.Logging;
 using Oblatix.CyveTor.Server.Modules;
-using Oblatix.CyveTor.Server.Processes;
-using Oblatix.CyveTor.Server.Settings;
-using Oblatix.CyveTor.Server.Settings.Modules;
-using Oblatix.CyveTor.Server.Threading;
 using Oblatix.CyveTor.Server.Timelines;
-using Oblatix.CyveTor.Server.Tools;
-using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.SignInMethods;
-using Oblatix.CyveTor.Server.WebIntegration;
 using Oblatix.CyveTor.Shared;
-using Oblatix.CyveTor.Shared.Cloud;
-using Oblatix.CyveTor.Shared.Communication;
-using Oblatix.CyveTor.Shared.Constants;
 using Oblatix.CyveTor.Shared.ProductivityAndCategories;
 using Oblatix.CyveTor.Shared.Profiling;
 using Oblatix.CyveTor.Shared.Reporting;
-using Oblatix.CyveTor.Shared.Reporting.Bundling.Workweeks;
-using Oblatix.CyveTor.Shared.Reporting.Exports;
-using Oblatix.CyveTor.Shared.Reporting.Exports.Teams;
-using Oblatix.CyveTor.Shared.Reporting.Queries;
-using Oblatix.CyveTor.Shared.Reporting.Queries.Queries;
-using Oblatix.CyveTor.Shared.Settings;
-using Oblatix.CyveTor.Shared.Support;
 using Oblatix.CyveTor.Shared.Teams;
 using Oblatix.CyveTor.Shared.TimeProviders;
 using Oblatix.CyveTor.Shared.Timelines;
@@ -75,6 +51,25 @@ public partial class UserService : IUserService
             throw new ArgumentException("CreateUser arguments are invalid or missing.");
         }
 
+        if (_licenseReader.GetLicenseInfo() is null)
+        {
+            // IS_HOSTED counts only when it equals "true" ignoring case. A missing variable or
+            // any other value means the server is not hosted.
+            var isHosted = Environment.GetEnvironmentVariable("IS_HOSTED")?.ToLowerInvariant() == "true";
+            // The one exception to the licence check is a user named ADMIN (compared
+            // case-insensitively) on a server that is not hosted. A null user name never
+            // qualifies.
+            var isAllow = user.Username?.ToUpperInvariant() == "ADMIN" &&
+                          isHosted != true;
+            if (isAllow != true)
+            {
+                _logger.LogError("Task CreateUser(): License not found");
+                // This is thrown before anything is written, so a refused user leaves no row
+                // behind.
+                throw new UnauthorizedAccessException("License not found");
+            }
+        }
+
         var passwordHash  = TripleDesCipher.Encrypt(user.LockSecret);
         var serverUser    = ServerUser.CreateNew("CyveTor",
                                                  user.UserKey,
@@ -113,7 +108,7 @@ public partial class UserService : IUserService
 
         serverUser = serverUser.UserType switch
         {
-            "CyveTor" => serverUser.Update(email, serverUser.Name, CyveTorUser.CreateUserKey(email), email),
+            "CyveTor" => serverUser.Update(email, serverUser.DisplayName, CyveTorUser.CreateUserKey(email), email),
             "Windows" => serverUser.Update(serverUser.Username.MustNotBeNull(), serverUser.DisplayName, serverUser.UserKey, email),
             "MultiMethod" when serverUser.EmailSource is null => serverUser with
                                                                  {

@@ -2,18 +2,13 @@ using Autofac;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.CurrentUsers;
-using Oblatix.CyveTor.Shared.EqualityComparison;
-using Oblatix.CyveTor.Shared.Factories;
 using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.Multitenancy;
 using Oblatix.CyveTor.Shared.Users;
-using Oblatix.CyveTor.Shared.Utilities;
 using Oblatix.CyveTor.Shared.Profiling;
 using Oblatix.CyveTor.Shared.Timelines;
 using Oblatix.CyveTor.Server.Database;
 using Oblatix.CyveTor.Server.Database.Locking;
-using Oblatix.CyveTor.Server.Database.Query;
-using Oblatix.CyveTor.Server.Settings;
 using Oblatix.CyveTor.Server.Timelines;
 using Oblatix.CyveTor.Server.Initialization;
 using Microsoft.Extensions.DependencyInjection;
@@ -109,7 +104,7 @@ namespace Oblatix.CyveTor.Server.Users
             var timelines = await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false);
 
             // Deletes only timelines this user owns; each deletion is tagged "DeleteUser".
-            foreach (var timeline in timelines.Where(timeline => timeline.Owner.UserId == userId))
+            foreach (var timeline in timelines.Where(timeline => timeline.OwnerId == userId))
             {
                 await _timelineService.DeleteTimelineAsync(timeline.TimelineKey, "DeleteUser", cancellationToken: cancellationToken).ConfigureAwait(false);
             }

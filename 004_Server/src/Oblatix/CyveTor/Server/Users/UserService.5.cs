@@ -8,28 +8,6 @@ namespace Oblatix.CyveTor.Server.Users;
 
 public partial class UserService : IUserService
 {
-    public async Task<GetOrCreateUserResult> GetOrCreateUserAsync(IUserSource userSource, CancellationToken cancellationToken)
-    {
-        using(Profiler.Task("UserService.GetOrCreateUserAsync"))
-        {
-            /*
-            We need to re-check for license limit updates before we get users. I.e. after the license limit increase,
-            we must allow adding new users (with the new limit). This logic is thread-safe, because this is the only
-            place checking and updating whether we reached the users limit.
-            */
-            bool useUserLimitExceeded = !(await IsUserCountBelowLicenseLimitAsync(cancellationToken));
-            var oldestUser = await GetOldestUserAsync(cancellationToken);
-            var newUser = await EnsureUserAsync(userSource, cancellationToken);
-
-            return new GetOrCreateUserResult
-            {
-                User = newUser,
-                ActualVisibleUser = oldestUser,
-                UserLimitExceeded = useUserLimitExceeded
-            };
-        }
-    }
-
     public async Task<ServerUser?> GetAsync(IUserSource userSource, CancellationToken cancellationToken)
     {
         using(Profiler.Task("UserService.GetAsync"))
@@ -82,6 +60,6 @@ public partial class UserService : IUserService
                                                                                currentUserId,
                                                                                currentUserIsAdmin));
 
-        return users.ToDictionary(a => a.UserId, usersOperationBuilder.GetAllowedUserOperations);
+        return users.ToDictionary(a => a.UserId, usersOperationBuilder.GetAllowedOperations);
     }
 }

@@ -65,7 +65,7 @@ namespace Oblatix.CyveTor.Server.Users
 					{
 						CurrentUser = await _userDatabase
 							.SaveAsync(
-								CurrentUser.Update(userSource.Username ?? "", CurrentUser.Name, CurrentUser.UserKey),
+								CurrentUser.Update(userSource.Username ?? "", CurrentUser.DisplayName, CurrentUser.UserKey),
 								cancellationToken)
 							.ConfigureAwait(false);
 					}
@@ -94,13 +94,13 @@ namespace Oblatix.CyveTor.Server.Users
 
 		public async Task<bool> IsUserCountBelowLicenseLimitAsync(CancellationToken cancellationToken)
 		{
-			var license = _licenseReader.ReadLicense();
+			var license = _licenseReader.GetLicenseInfo();
 			var infos = await _userDatabase
 				.GetAsync(UserDatabaseQuery.All
 					with { IncludeArchived = false }, cancellationToken)
 				.ConfigureAwait(false);
 
-			var returnValue = infos.Length < (license?.Details.LicensedUserCount ?? 1);
+			var returnValue = infos.Length < (license?.Trial.MaxCount ?? 1);
 			return returnValue;
 		}
 

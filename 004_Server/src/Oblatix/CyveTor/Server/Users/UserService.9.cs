@@ -14,7 +14,7 @@ public partial class UserService : IUserService
 
         foreach (var user in users)
         {
-            await UpdateUserDetailsFromActiveDirectoryAsync(user, cancellationToken).ConfigureAwait(false);
+            await UpdateNameFromActiveDirectory(user, cancellationToken).ConfigureAwait(false);
         }
     }
 

@@ -5,10 +5,8 @@ using Oblatix.CyveTor.Server.Authentication;
 using Oblatix.CyveTor.Server.Authentication.MultiMethod;
 using Oblatix.CyveTor.Server.Authentication.MultiMethod.ApiTokens;
 using Oblatix.CyveTor.Server.Authentication.MultiMethod.ApiUsages;
-using Oblatix.CyveTor.Server.DataCollecting;
 using Oblatix.CyveTor.Server.LeaveOfAbsence;
 using Oblatix.CyveTor.Server.LeaveOfAbsence.AllowedLeaves;
-using Oblatix.CyveTor.Server.Multitenancy;
 using Oblatix.CyveTor.Server.Notifications;
 using Oblatix.CyveTor.Server.Plugins.TagCombinationsStore;
 using Oblatix.CyveTor.Server.Screenshots;
@@ -64,6 +62,7 @@ public partial class UserService : IUserService
     private readonly ChatRunRegistry _chatRunRegistry;
     private readonly ITimesheetDatabase _timesheetDatabase;
     private readonly LicenseProvider _licenseReader;
+    private readonly IUserAccessor _userAccessor;
     private readonly AiTagRunLogDatabase _aiTagRunLogDatabase;
     /// <summary>
     /// These databases are optional constructor arguments and may be null. Any use of them must
@@ -130,6 +129,7 @@ public partial class UserService : IUserService
         // LicenseProvider is taken from the service provider rather than from a constructor
         // parameter. It is resolved once here, and resolution throws if it is not registered.
         _licenseReader = serviceProvider.GetRequiredService<LicenseProvider>();
+        _userAccessor = serviceProvider.GetRequiredService<IUserAccessor>();
         _authTokenDatabase = authTokenDatabase;
         _authAuthorizationDatabase = authAuthorizationDatabase;
         _apiTokenDatabase = apiTokenDatabase;
@@ -154,171 +154,36 @@ public partial class UserService : IUserService
         await _userDatabase.DeleteAsync(userId, cancellationToken);
     }
 
-    public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken)
+    /// <summary>
+    /// Removes everything that refers to the user; the user's own record stays.
+    /// </summary>
+    private async Task RemoveAllUserReferencesAsync(ServerUser user, CancellationToken cancellationToken)
     {
-        await _teamDatabase.RemoveAllDeletedUserReferencesAsync(cancellationToken);
-        await _leaveService.RemoveAllDeletedUserReferencesAsync(cancellationToken);
-        await _sharedReportsDatabase.RemoveAllDeletedUserReferencesAsync(cancellationToken);
-        await _pluginServiceProvider.RemoveAllDeletedUserReferencesAsync(cancellationToken);
-        await _timelineService.RemoveAllDeletedTimelinesAsync(cancellationToken);
-        await _tagCombinationListDatabase.DeleteAllFromDeletedUsersAsync(cancellationToken);
-        await _annualLeaveDatabase.DeleteAllFromDeletedUsersAsync(cancellationToken);
-        // A failure while purging orphan assignments is only logged, so the cleanup still goes on
-        // to server roles and timesheets. A failure in any other step stops the method.
-        try
-        {
-            await _assignmentUpdaterFactory.Instance.PurgeOrphanAssignmentsAsync("All users deleted", cancellationToken);
-        }
-        catch (Exception ex)
-        {
-            _logger.LogError(ex, "Error purging orphan assignments");
-        }
-        await _serverRoleDatabase.RemoveAllDeletedUserReferencesAsync(cancellationToken);
-        await _timesheetDatabase.DeleteAllFromDeletedUsersAsync(cancellationToken);
+        var userId = user.UserId;
+        await _teamDatabase.DeleteUserFromAllTeamsAsync(userId, cancellationToken);
+        await _leaveService.DeleteAllUserLeavesAsync(userId, cancellationToken);
+        await _sharedReportsDatabase.DeleteByUserIdAsync(userId, cancellationToken);
+        await _pluginServiceProvider.DeleteByUserIdAsync(userId, cancellationToken);
+        await DeleteUserTimelinesAsync(userId, cancellationToken);
+        await _tagCombinationListDatabase.DeleteByUserAsync(userId, cancellationToken);
+        await _annualLeaveDatabase.DeleteFromUserIdAsync(userId, cancellationToken);
+        await _assignmentUpdaterFactory.Instance.UserDeletedAsync(userId, "User deleted", cancellationToken);
+        await _serverRoleDatabase.DeleteFromUserIdAsync(userId, cancellationToken);
+        await _timesheetDatabase.DeleteByUserIdAsync(userId, cancellationToken);
+        await CleanUpWorkTimeSettingsAsync(userId, cancellationToken);
+        if (_authTokenDatabase != null)
+            await _authTokenDatabase.DeleteByUserIdAsync(userId, cancellationToken);
+        if (_authAuthorizationDatabase != null)
+            await _authAuthorizationDatabase.DeleteByUserIdAsync(userId, cancellationToken);
+        if (_apiTokenDatabase != null)
+            await _apiTokenDatabase.DeleteByUserIdAsync(userId, cancellationToken);
+        if (_apiUsageDatabase != null)
+            await _apiUsageDatabase.DeleteByUserIdAsync(userId, cancellationToken);
+        if (_directoryAccountStateDatabase != null)
+            await _directoryAccountStateDatabase.DeleteByUserIdAsync(userId, cancellationToken);
     }
 
-    [SupportedOSPlatform("windows")]
-    public async Task UpdateUserDetailsFromActiveDirectoryAsync(IEnumerable<ServerUser> users, CancellationToken cancellationToken)
-    {
-        // Update all users at once.
-        var usersFound = await _windowsUserFinder.GetWindowsUsersDetailsAsync(
-            users.Where(u => u.Source == UserSource.ActiveDirectory).Select(u => u.Username), cancellationToken);
-
-        foreach (var user in users)
-        {
-            if (user.Source == UserSource.ActiveDirectory)
-            {
-                // Matching uses StringComparisons.UserName, the same comparison used elsewhere for
-                // user names. A user with no directory match is left unchanged.
-                var detailsFound = usersFound.FirstOrDefault(u => string.Equals(u.Username, user.Username, StringComparisons.UserName));
-                if (detailsFound != null)
-                {
-                    // A locally set priority name is kept unless it is blank. A blank value is
-                    // always refilled from the directory.
-                    if (!user.FullNameIsPriority || string.IsNullOrWhiteSpace(user.FullName))
-                        user.FullName = detailsFound.FullName;
-                    if (!user.EmailIsPriority || string.IsNullOrWhiteSpace(user.Email))
-                        user.Email = detailsFound.Email;
-                }
-            }
-        }
-
-        // Every passed user goes to the database, including the non-directory ones that were not
-        // changed.
-        await _userDatabase.Attach().UpdateUserDetailsFromActiveDirectoryAsync(users, cancellationToken);
-    }
-
-    [SupportedOSPlatform("windows")]
-    public async Task RenameDuplicateUsernamesAsync(CancellationToken cancellationToken)
-    {
-        var users = await _userDatabase.Attach().GetActiveAsync(cancellationToken);
-        // Each pass renames one duplicated name and then rescans the same in-memory list. The loop
-        // ends when no duplicate is reported, or when the reported name matches no user.
-        while (true)
-        {
-            var (rename, duplicatesCount) = AllowedPrincipal.TryGetDuplicatedUsername(users);
-            if (rename == null)
-                break;
-
-            // The first match is renamed, and any other users with the same name keep it. This
-            // shrinks the duplicate set by one on each pass.
-            var user = users.FirstOrDefault(u => string.Equals(u.Username, rename, StringComparisons.UserName));
-            if (user == null)
-                break;
-
-            var username = user.Username;
-            // This finds the first free suffix. The count from TryGetDuplicatedUsername is
-            // incremented before use, so a count of 0 yields the bare name on the first try.
-            // Otherwise the suffixes are numbers, for example with "bob" already taken and a count
-            // of 1, the next candidate is "bob2".
-            do
-            {
-                duplicatesCount++;
-                username = string.Format("{0}{1}", user.Username, duplicatesCount == 1 ? "" : duplicatesCount.ToString(System.Globalization.CultureInfo.InvariantCulture));
-            } while (users.FirstOrDefault(u => string.Equals(u.Username, username, StringComparisons.UserName)) != null);
-            _logger.LogWarning(String.Format("Renaming duplicated username '{0}' to '{1}'", user.Username, username));
-            // The change is made only to the loaded objects. Nothing in this method saves them.
-            user.Username = username;
-        }
-    }
-
-    public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources, CancellationToken cancellationToken)
-    {
-        var result = new List<ServerUser>();
-        // Users are resolved one at a time in input order. Each one takes its own per-name lock
-        // only if it needs to be created.
-        foreach (var userSource in userSources)
-            result.Add((await GetOrCreateUserAsync(userSource, cancellationToken)).User);
-        return result.ToArray();
-    }
-
-    public async Task<GetOrCreateUserResult> GetOrCreateUserAsync(IUserSource userSource, CancellationToken cancellationToken)
-    {
-        // First chance to see if we already have a user
-        var user = await GetAsync(userSource, cancellationToken);
-        if (user != null)
-        {
-            return new GetOrCreateUserResult(user, false);
-        }
-
-        // Creation is serialized per user name, so two concurrent first logins for the same name
-        // cannot both reach CreateUserAsync. Lookups for different names do not wait on each
-        // other.
-        return await _getOrCreateUserLock.DoAsync(async () =>
-        {
-            // After acquiring lock, try again in case another thread created the user while we were waiting
-            user = await GetAsync(userSource, cancellationToken);
-            if (user != null)
-            {
-                return new GetOrCreateUserResult(user, false);
-            }
-            // If the user doesn't exist, create it
-            var created = await CreateUserAsync(userSource, cancellationToken);
-            return new GetOrCreateUserResult(created, true);
-        }, userSource.SLIM.Username, cancellationToken);
-    }
-
-    public async Task<ServerUser?> GetAsync(IUserSource userSource, CancellationToken cancellationToken)
-    {
-        // Only active users are returned. A user who exists but is not active gives null here,
-        // which leads GetOrCreateUserAsync to create an account.
-        var user = await _userDatabase.Attach().GetActiveAsync(userSource, cancellationToken);
-        return user;
-    }
-
-    public async Task<ServerUser> CreateUserAsync(IUserSource cyveTorUser, CancellationToken cancellationToken)
-    {
-        var slimuser = cyveTorUser.SLIM;
-        var user = new ServerUser(slimuser.Username, slimuser.FullName, slimuser.Email, slimuser.Source);
-
-        if (user.Source == UserSource.CyveTor)
-        {
-            // With no licence, only CyveTor-source accounts are refused. Accounts from other
-            // sources are always created.
-            if (_licenseReader.GetLicense() is null)
-            {
-                // IS_HOSTED counts only when it equals "true" ignoring case. A missing variable or
-                // any other value means the server is not hosted.
-                var isHosted = Environment.GetEnvironmentVariable("IS_HOSTED")?.ToLowerInvariant() == "true";
-                // The one exception to the licence check is a user named ADMIN (compared
-                // case-insensitively) on a server that is not hosted. A null user name never
-                // qualifies.
-                var isAllow = user.Username?.ToUpperInvariant() == "ADMIN" &&
-                              isHosted != true;
-                if (isAllow != true)
-                {
-                    _logger.LogError("Task CreateUser(): License not found");
-                    // This is thrown before anything is written, so a refused user leaves no row
-                    // behind.
-                    throw new UnauthorizedAccessException("License not found");
-                }
-            }
-        }
-        return await _userDatabase.CreateAsync(user, cancellationToken);
-    }
-
-    public async Task<ServerUser?> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
-    {
-        return await _userDatabase.UnlockUserAsync(user, cancellationToken);
-    }
+    private async Task<bool> IsCurrentUserAdminAsync(CancellationToken cancellationToken) =>
+        _userAccessor.User is { } currentUser &&
+        (await _serverRoleDatabase.GetRolesAsync(currentUser.UserId, cancellationToken)).Contains(ServerRoleDatabase.Administrator);
 }

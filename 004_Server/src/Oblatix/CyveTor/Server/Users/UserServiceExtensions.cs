@@ -15,7 +15,7 @@ public static class UserServiceExtensions
         CancellationToken cancellationToken = default)
     {
         var allowedOperations =
-            await userService.GetAllowedOperationsAsync(new[] { user }, currentUserId, cancellationToken).ConfigureAwait(false);
+            await userService.GetAllUserPermissionsAsync(currentUserId, new[] { user }, cancellationToken).ConfigureAwait(false);
 
         // Single() throws unless the batch overload returns exactly one entry for this one user.
         return allowedOperations.Single().Value;

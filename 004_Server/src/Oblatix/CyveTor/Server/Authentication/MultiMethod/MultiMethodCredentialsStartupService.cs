@@ -19,7 +19,7 @@ public class MultiMethodCredentialsStartupService : IStartupService
         // Any failure here propagates and the start does not report success.
         await _credentials.InitializeAsync(cancellationToken).ConfigureAwait(false);
 
-        return StartupServiceStartResult.Successful;
+        return StartupServiceStartResult.Success;
     }
 
     public Task StopAsync(CancellationToken cancellationToken)

@@ -26,3 +26,8 @@ public class KubernetesApi : IKubernetesApi
         return new Kubernetes(KubernetesClientConfiguration.IsInCluster() ? KubernetesClientConfiguration.InClusterConfig() : KubernetesClientConfiguration.BuildConfigFromConfigFile());
     }
 }
+
+public interface IKubernetesApi
+{
+    Task<V1PodList> ListPodsAsync(string? name, CancellationToken cancellationToken = default);
+}

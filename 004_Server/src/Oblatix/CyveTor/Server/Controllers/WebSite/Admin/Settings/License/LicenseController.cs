@@ -40,7 +40,7 @@ public class LicenseController : Controller
         if (licenseAndTrial == null)
             return null;
         // A trial reports only its quantity, taken from Trial.MaxCount.
-        if (licenseAndTrial.License.Kind == LicenseType.Trial)
+        if (licenseAndTrial.License.Kind == LicenseKind.None)
         {
             return new LicenseViewModel()
             {

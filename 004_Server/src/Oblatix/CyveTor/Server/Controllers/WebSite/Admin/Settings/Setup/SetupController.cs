@@ -63,7 +63,7 @@ public class SetupController : Controller
     [HttpPost]
     [Route("checkUser")]
     public async Task<object> CheckUser(
-        [FromBody] CheckUserPostModel model,
+        [FromBody] SetupPostViewModel model,
         CancellationToken cancellationToken)
     {
         _authorizationTokenAccessor.Token.AssertAuthorized(Operation.View);

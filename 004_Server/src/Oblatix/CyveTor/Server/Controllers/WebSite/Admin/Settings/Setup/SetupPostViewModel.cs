@@ -1,7 +1,3 @@
-using Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.Database;
-using Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.Timelines;
-using Oblatix.CyveTor.Server.DatabaseMigration.Config;
-
 namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.Setup;
 
 /// <summary>

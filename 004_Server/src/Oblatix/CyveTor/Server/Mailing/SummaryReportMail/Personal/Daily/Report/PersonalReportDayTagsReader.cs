@@ -123,7 +123,7 @@ public class PersonalReportDayTagsReader
                                         "#" + GetColor(activity.Activity.GroupList),
                                         GetTime(activities.Select(e => e.TimeInDay)),
                                         GetNotes(activities),
-                                        activities.Any(m => m.Activity.Status == TagActivityStatus.Approved)
+                                        activities.Any(m => m.Activity.Status == TagActivityStatus.Draft)
                                        );
     }
 
@@ -175,7 +175,3 @@ public class PersonalReportDayTagsReader
 
     private record DayTagActivity(ActivityReportActivity Activity, string[] Names, Interval<DateTimeSeconds> TimeInDay);
 }
-
-public record PersonalReportIntervalCategory(string Name, string Color, int UsagePct);
-
-public record PersonalReportUntaggedTime(TimeSpanSeconds? Time);

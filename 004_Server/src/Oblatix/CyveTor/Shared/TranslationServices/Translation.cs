@@ -1,0 +1,7 @@
+namespace Oblatix.CyveTor.Shared.TranslationServices;
+
+// DECLARED ONLY: filled by the daily report mail issue.
+public class Translation
+{
+    public string Translate(string key) => throw new NotImplementedException();
+}
