@@ -1,4 +1,4 @@
-using System.Net.Http.Headers;
+using System.Net.Http.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
@@ -23,6 +23,11 @@ public sealed class TestServer : IDisposable
             _settings[key] = value;
     }
 
+    /// <summary>
+    /// Registrations added to the server's, such as a test's own plug-in.
+    /// </summary>
+    public Action<IServiceCollection>? ConfigureServices { get; init; }
+
     public IServiceProvider Services => Start().Services;
 
     public WebApplicationFactory<Program> Start()
@@ -34,6 +39,7 @@ public sealed class TestServer : IDisposable
             builder.UseSetting("Data:Folder", DataFolder);
             foreach (var (key, value) in _settings)
                 builder.UseSetting(key, value);
+            builder.ConfigureServices(services => ConfigureServices?.Invoke(services));
         });
         _factory.Server.PreserveExecutionContext = true;
         return _factory;
@@ -54,6 +60,9 @@ public sealed class TestServer : IDisposable
     }
 
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
+
+    public async Task ApplyTrialAsync() =>
+        (await Client(@"DOMAIN\admin").PostAsJsonAsync("ui-api/license", new { licenseType = "trial" })).EnsureSuccessStatusCode();
 
     /// <summary>
     /// Writes a settings file of the data folder; call before Start.

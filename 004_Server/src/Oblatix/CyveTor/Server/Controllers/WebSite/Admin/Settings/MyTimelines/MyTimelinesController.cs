@@ -4,7 +4,11 @@ using Oblatix.CyveTor.Shared.Security;
 using Oblatix.CyveTor.Shared.Tagging;
 using Oblatix.CyveTor.Shared.Timelines;
 using Oblatix.CyveTor.Shared.Timelines.Locking;
+using Oblatix.CyveTor.Shared.Timelines.Models;
 using Oblatix.CyveTor.Shared.UiHandlers.Shared.Pages.Shared.Timelines;
+using Oblatix.CyveTor.Shared.Users;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
 
 namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
 
@@ -61,4 +65,50 @@ public class MyTimelinesModule : Module
     {
         builder.RegisterType<MyTimelinesControllerService>().InstancePerLifetimeScope();
     }
+}
+
+/// <summary>
+/// The signed-in user's timelines, and merging one of them into the user's server tag timeline.
+/// </summary>
+[Route("ui-api/myTimelines")]
+public class MyTimelinesController(
+    MyTimelinesControllerService myTimelinesControllerService,
+    ITimelineService timelineService,
+    ITagTimelineReader tagTimelineReader,
+    IUserAccessor userAccessor,
+    IAuthorizationTokenAccessor authorizationTokenAccessor) : Controller
+{
+    /// <summary>
+    /// The server tag timeline can be neither deleted nor merged; other tag timelines can be merged
+    /// into it when it exists.
+    /// </summary>
+    [Authorize]
+    [HttpGet]
+    public async Task<TimelineViewModel[]> Get(CancellationToken cancellationToken)
+    {
+        var user = userAccessor.User.MustNotBeNull();
+        var tagTimeline = await tagTimelineReader.GetTagTimelineAsync(user.UserId, TimelineAccessType.Consumer, cancellationToken).ConfigureAwait(false);
+        var canModify = authorizationTokenAccessor.Token.IsAuthorized(Operation.MixedSettingsModify);
+        return (await timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false))
+            .Where(t => t.OwnerId == user.UserId)
+            .Select(t => new TimelineViewModel
+            {
+                Username = user.User.Username,
+                TimelineKey = t.TimelineKey,
+                SchemaName = t.SchemaName,
+                DisplayName = t.DisplayName,
+                UpdatedUtcTime = t.UpdatedUtcTime,
+                CurrentChangeId = t.LastChangeId ?? 0,
+                Version = t.Version,
+                DeviceDisplayName = t.DeviceDisplayName,
+                CanDelete = canModify && t.TimelineKey != tagTimeline?.TimelineKey,
+                CanMerge = canModify && tagTimeline != null && t.TimelineKey != tagTimeline.TimelineKey && t.SchemaName == Timeline.TagSchemaName
+            })
+            .ToArray();
+    }
+
+    [Authorize]
+    [HttpPost("{timelineKey}/merge")]
+    public Task Merge(string timelineKey, CancellationToken cancellationToken) =>
+        myTimelinesControllerService.MergeTimelineIntoServerTagTimelineAsync(timelineKey, cancellationToken);
 }
