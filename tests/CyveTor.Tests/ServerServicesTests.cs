@@ -1,0 +1,151 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Security.Claims;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Authorization;
+using Newtonsoft.Json;
+using Oblatix.CyveTor.Server.Authentication.MultiMethod;
+using Oblatix.CyveTor.Server.Database.Locking;
+using Oblatix.CyveTor.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
+using Oblatix.CyveTor.Shared.AppSettings;
+using Oblatix.CyveTor.Shared.DocumentDb;
+using OpenIddict.Abstractions;
+
+namespace CyveTor.Tests;
+
+public class ServerServicesTests
+{
+    [Fact]
+    public void AuthorizationServerKeysAreStoredEncryptedReloadedAndReplacedWhenDamaged()
+    {
+        using var server = new TestServer();
+        (string?, string?) KeyIds()
+        {
+            var keys = server.Get<MultiMethodCredentialProvider>().CredentialKeys;
+            return (keys.EncryptionKey.KeyId, keys.SigningKey.KeyId);
+        }
+        string Stored() => JsonNode.Parse(File.ReadAllText(Path.Combine(server.DataFolder, "settings.json")))!["keys"]!["authorizationServer"]!.GetValue<string>();
+
+        var first = KeyIds();
+        Assert.ThrowsAny<System.Text.Json.JsonException>(() => JsonDocument.Parse(Stored()));
+        server.Stop();
+        Assert.Equal(first, KeyIds());
+
+        server.Stop();
+        server.WriteSettings("""{"keys": {"authorizationServer": "damaged"}}""");
+        Assert.NotEqual(first, KeyIds());
+        Assert.NotEqual("damaged", Stored());
+    }
+
+    [Fact]
+    public async Task ScopeRequirementNeedsTheScopeInTheSameCase()
+    {
+        using var server = new TestServer();
+        var authorization = server.Get<IAuthorizationService>();
+        var requirement = new MultiMethodScopeRequirement("timelines.read");
+        Task<AuthorizationResult> Authorize(params string[] scopes) =>
+            authorization.AuthorizeAsync(new ClaimsPrincipal(new ClaimsIdentity("test")).SetScopes(scopes), null, requirement);
+
+        Assert.True((await Authorize("profile", "timelines.read")).Succeeded);
+        Assert.False((await Authorize("Timelines.Read")).Succeeded);
+        Assert.False((await Authorize()).Succeeded);
+    }
+
+    [Fact]
+    public async Task FreeInstallationWebCatKeyIsTheSignedTagOnceAWebCatDocumentExists()
+    {
+        using var server = new TestServer();
+        (await server.Client(@"DOMAIN\admin").PostAsJsonAsync("ui-api/license", new { licenseType = "trial" })).EnsureSuccessStatusCode();
+        Assert.Null(await server.Get<IWebCatApiKeyProvider>().GetHashedApiKeyAsync());
+
+        var updated = new DateTime(2024, 5, 2, 23, 30, 0, DateTimeKind.Utc);
+        await using (var connection = await server.Get<DocumentDatabase>().OpenAsync())
+        {
+            var insert = connection.CreateCommand();
+            insert.CommandText = "INSERT INTO documents (document_type, id, updated_utc_time, content) VALUES ($type, 'webcat', $updated, '{}')";
+            insert.Parameters.AddWithValue("$type", @"ApiKeyProvider\WebCat");
+            insert.Parameters.AddWithValue("$updated", updated.ToString("O"));
+            await insert.ExecuteNonQueryAsync();
+        }
+        server.Stop();
+
+        var tag = (await server.Get<IWebCatApiKeyProvider>().GetHashedApiKeyAsync())!.Split('.');
+        Assert.Equal(DateOnly.FromDateTime(updated).DayNumber, BitConverter.ToInt32(Convert.FromBase64String(tag[0])));
+        Assert.Equal(32, Convert.FromBase64String(tag[1]).Length);
+    }
+
+    [Fact]
+    public async Task CloudWebCatKeyFollowsTheSettings()
+    {
+        using var server = new TestServer(("Multitenancy:Enabled", "true"));
+        server.WriteSettings("""{"automaticCategoryAssignment": {"apiKey": "first"}}""");
+        var provider = server.Get<IWebCatApiKeyProvider>();
+        Assert.Equal("first", await provider.GetHashedApiKeyAsync());
+
+        using (var updater = await server.Get<GlobalAppSettings>().GetUpdaterForGlobalScopeAsync())
+        {
+            updater.Update("automaticCategoryAssignment.apiKey", "second");
+            await updater.CommitAsync();
+        }
+        Assert.Equal("second", await provider.GetHashedApiKeyAsync());
+    }
+
+    [Fact]
+    public async Task KubernetesLockIsOwnedByItsPodAndAliveWhileThatPodRuns()
+    {
+        var folder = Directory.CreateTempSubdirectory("cyvetor-k8s").FullName;
+        var pods = Path.Combine(folder, "pods.json");
+        File.WriteAllText(pods, """
+            [{"metadata": {"name": "web-1"}, "status": {"phase": "Running"}},
+             {"metadata": {"name": "web-2"}, "status": {"phase": "Succeeded"}}]
+            """);
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var url = $"http://localhost:{((IPEndPoint)listener.LocalEndpoint).Port}";
+        listener.Stop();
+        // The stand-in is built beside the tests (same configuration), see the project reference.
+        var standInDll = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "CyveTor.Tests"), Path.Combine("stubs", "KubernetesApiServer")), "KubernetesApiServer.dll");
+        using var standIn = Process.Start("dotnet", [standInDll, "--urls", url, "--pods", pods, "--Logging:LogLevel:Default=Warning"]);
+        try
+        {
+            using var http = new HttpClient();
+            for (var i = 0; ; i++)
+            {
+                try { (await http.GetAsync(url + "/api/v1/pods")).EnsureSuccessStatusCode(); break; }
+                catch (HttpRequestException) when (i < 100) { await Task.Delay(200); }
+            }
+            var kubeconfig = Path.Combine(folder, "kubeconfig");
+            File.WriteAllText(kubeconfig, $"""
+                apiVersion: v1
+                kind: Config
+                clusters:
+                - name: stand-in
+                  cluster:
+                    server: {url}
+                contexts:
+                - name: stand-in
+                  context:
+                    cluster: stand-in
+                current-context: stand-in
+                """);
+            Environment.SetEnvironmentVariable("KUBECONFIG", kubeconfig);
+
+            var provider = new KubernetesDatabaseLockProvider(new KubernetesApi());
+            string LockOf(string pod) => JsonConvert.SerializeObject(new KubernetesDatabaseLockDto { PodName = pod });
+            Assert.True(provider.IsLockOwnedByMe(provider.CreateLock()));
+            Assert.False(provider.IsLockOwnedByMe(LockOf("web-1")));
+            Assert.True(await provider.IsLockOwnerAliveAsync(LockOf("web-1")));
+            Assert.False(await provider.IsLockOwnerAliveAsync(LockOf("web-2")));
+            Assert.False(await provider.IsLockOwnerAliveAsync(LockOf("web-3")));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("KUBECONFIG", null);
+            standIn.Kill();
+            Directory.Delete(folder, true);
+        }
+    }
+}
