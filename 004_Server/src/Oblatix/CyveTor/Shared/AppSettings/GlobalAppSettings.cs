@@ -104,7 +104,14 @@ public class GlobalAppSettings : IObservable<IGlobalAppSettingsSnapshot>, IDispo
     {
         public SettingsScope Scope => scope;
 
-        public T? Get<T>(string key) => Convert<T>(Find(values, key) ?? (fallback == null ? null : Find(fallback, key)));
+        /// <summary>
+        /// Parsed JSON is read lazily, so snapshots that share it read one at a time.
+        /// </summary>
+        public T? Get<T>(string key)
+        {
+            lock (settings._cache)
+                return Convert<T>(Find(values, key) ?? (fallback == null ? null : Find(fallback, key)));
+        }
 
         public bool MultitenancyEnabled() => settings._multitenancySettings.Enabled;
     }
