@@ -10,6 +10,9 @@ using Oblatix.CyveTor.Server.Database;
 using Oblatix.CyveTor.Server.Database.Locking;
 using Oblatix.CyveTor.Server.LeaveOfAbsence;
 using Oblatix.CyveTor.Server.LeaveOfAbsence.AllowedLeaves;
+using Oblatix.CyveTor.Server.Mailing.SummaryReportMail;
+using Oblatix.CyveTor.Server.Mailing.SummaryReportMail.Personal.Daily;
+using Oblatix.CyveTor.Server.Mailing.SummaryReportMail.Personal.Daily.Report;
 using Oblatix.CyveTor.Server.Notifications;
 using Oblatix.CyveTor.Server.Plugins.TagCombinationsStore;
 using Oblatix.CyveTor.Server.PrimaryTeams;
@@ -33,6 +36,7 @@ using Oblatix.CyveTor.Shared.Invoicing.Invoices;
 using Oblatix.CyveTor.Shared.Multitenancy;
 using Oblatix.CyveTor.Shared.Plugins;
 using Oblatix.CyveTor.Shared.Plugins.ServiceProviders.Manager;
+using Oblatix.CyveTor.Shared.ProductivityAndCategories.Database;
 using Oblatix.CyveTor.Shared.ProductivityAndCategories.Settings;
 using Oblatix.CyveTor.Shared.Reporting;
 using Oblatix.CyveTor.Shared.Reporting.ActivityReport.ActivityReader;
@@ -45,7 +49,9 @@ using Oblatix.CyveTor.Shared.Timelines.Locking;
 using Oblatix.CyveTor.Shared.Timesheets;
 using Oblatix.CyveTor.Shared.UiHandlers.Shared.Pages.Shared.Timelines;
 using Oblatix.CyveTor.Shared.Users;
+using Microsoft.AspNetCore.Mvc.Razor;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Options;
 
 namespace Oblatix.CyveTor.Server.Modules;
 
@@ -118,6 +124,16 @@ public class ServerModule(IConfiguration configuration, string dataFolder, IEnum
         builder.RegisterWorkplaces();
         builder.RegisterPrimaryTeams();
 
+        // Daily report mail
+        builder.RegisterType<ProductivityAssignmentsReader>().AsSelf().As<IDocumentDatabase>().SingleInstance();
+        builder.RegisterType<PersonalReportDayTagsReader>().SingleInstance();
+        builder.RegisterType<PersonalDailyMailReportReader>().SingleInstance();
+        builder.RegisterType<PersonalDailyReportMailBuilder>().SingleInstance();
+        builder.RegisterType<MailTemplateRenderer>().SingleInstance();
+        builder.RegisterType<MailSender>().SingleInstance();
+        builder.RegisterInstance(new ConfigureOptions<RazorViewEngineOptions>(o => o.ViewLocationFormats.Add(MailTemplateRenderer.ViewLocationFormat)))
+            .As<IConfigureOptions<RazorViewEngineOptions>>();
+
         // Plug-ins
         builder.RegisterType<TagCombinationListLocks>().SingleInstance();
         builder.RegisterType<TagCombinationPluginStoreObserver>().SingleInstance();
@@ -131,5 +147,6 @@ public class ServerModule(IConfiguration configuration, string dataFolder, IEnum
         builder.RegisterType<PrimaryTeamsStartupService>().As<IStartupService>().SingleInstance();
         builder.RegisterType<TagCombinationPluginStoreRegistryStartupService>().As<IStartupService>().SingleInstance();
         builder.RegisterType<PluginServiceProvider>().AsSelf().AsImplementedInterfaces().SingleInstance();
+        builder.RegisterType<PersonalDailyReportMailStartupService>().As<IStartupService>().SingleInstance();
     }
 }
