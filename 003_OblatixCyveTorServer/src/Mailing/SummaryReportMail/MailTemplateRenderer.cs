@@ -31,7 +31,7 @@ public class MailTemplateRenderer(IServiceScopeFactory scopeFactory, ILogger<Mai
             new TempDataDictionary(httpContext, scope.ServiceProvider.GetRequiredService<ITempDataProvider>()),
             mjml, new HtmlHelperOptions())).ConfigureAwait(false);
 
-        var (html, errors) = new MjmlRenderer().Render(mjml.ToString(), new MjmlOptions { Lax = true });
+        var (html, errors) = new MjmlRenderer().Render(mjml.ToString(), new MjmlOptions());
         foreach (var error in errors)
             logger.LogWarning("Mail view {View}: {Error}", model.TemplateName, error);
         return html;

@@ -62,7 +62,7 @@ public class MailPeriod
     public MailPeriod(MailReportPeriod period, DateOnly currentDate, DayOfWeek firstDayOfWeek, bool forceCurrentPeriod)
     {
         var day = forceCurrentPeriod ? currentDate : currentDate.AddDays(-1);
-        Current = period == MailReportPeriod.Daily ? new Interval<DateOnly>(day, day) : throw new ArgumentOutOfRangeException(nameof(period));
+        Current = new Interval<DateOnly>(day, day);
     }
 
     public Interval<DateOnly> Current { get; }
