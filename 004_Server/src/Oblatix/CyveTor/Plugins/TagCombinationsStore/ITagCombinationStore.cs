@@ -30,19 +30,21 @@ public interface ITagCombinationStore
 }
 
 /// <summary>
-/// Tag combinations served to a user's trackers, kept per user (null: the whole installation).
-/// Whoever changes a stored list invalidates the user's entry.
+/// Tag combinations served to each user's trackers. Whoever changes a stored list invalidates the
+/// user's entry.
 /// </summary>
 public class TagCombinationsCache
 {
     private readonly ConcurrentDictionary<int, StoredTagCombination[]> _userTagCombinations = new();
-    private StoredTagCombination[]? _installationTagCombinations;
 
+    /// <summary>
+    /// Without a user, every entry goes.
+    /// </summary>
     public void InvalidateCache(int? userId)
     {
         if (userId is { } id)
             _userTagCombinations.TryRemove(id, out _);
         else
-            _installationTagCombinations = null;
+            _userTagCombinations.Clear();
     }
 }

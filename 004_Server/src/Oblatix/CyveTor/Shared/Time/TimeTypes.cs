@@ -71,9 +71,7 @@ public readonly record struct DayStartShift(TimeSpan Offset);
 public enum TimeSpanFormat
 {
     /// <summary>Hours and minutes, for example "7h 30m".</summary>
-    Short,
-    /// <summary>Decimal hours, for example "7.5h".</summary>
-    Decimal
+    Short
 }
 
 /// <summary>
@@ -115,12 +113,6 @@ public static class TimeExtensions
 
         var sign = time.Seconds < 0 ? "-" : options.ShowSign && time.Seconds > 0 ? "+" : "";
         var seconds = Math.Abs(time.Seconds);
-        if (options.Format == TimeSpanFormat.Decimal)
-        {
-            var format = new NumberFormatInfo { NumberDecimalSeparator = options.DecimalSeparator };
-            return sign + (seconds / 3600d).ToString("0.##", format) + "h";
-        }
-
         var parts = new List<string>();
         if (options.ShowHours && seconds >= 3600)
             parts.Add($"{seconds / 3600}h");
