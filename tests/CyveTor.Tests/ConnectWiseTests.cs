@@ -34,7 +34,8 @@ public class ConnectWiseTests
         server.WriteSettings(new JsonObject { ["connectWise"] = Connection(standIn.Url, privateKey) }.ToJsonString());
 
         var store = Plugin<ITagCombinationStore>(server);
-        var stored = await WaitForAsync(() => store.GetAsync());
+        Assert.True(await TestServer.EventuallyAsync(async () => await store.GetAsync() != null, 10));
+        var stored = await store.GetAsync();
         Assert.Equal(["Acme|Website|1: Plan", "Acme|Website|3: Fix login", "Acme|Help desk|5: Printer", "Training", "Travel"], Tags(stored));
         Assert.Equal(
             [new(1, TicketType.ProjectTicket, null), new(3, TicketType.ProjectTicket, 7), new(5, TicketType.ServiceTicket, 8), new(1, TicketType.ChargeCode, null), new(9, TicketType.ChargeCode, null)],
@@ -102,14 +103,6 @@ public class ConnectWiseTests
     {
         while (!await updater.UpdateConnectWiseDataAsync())
             await Task.Delay(50);
-    }
-
-    private static async Task<T> WaitForAsync<T>(Func<Task<T?>> read) where T : class
-    {
-        for (var i = 0; i < 200; i++, await Task.Delay(50))
-            if (await read() is { } value)
-                return value;
-        throw new TimeoutException();
     }
 
     private static string[] Tags(StoredTagCombinations? stored) => stored!.TagCombinations.Select(t => string.Join('|', t.Tags)).ToArray();

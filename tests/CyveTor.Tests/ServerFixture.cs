@@ -69,6 +69,20 @@ public sealed class TestServer : IDisposable
     /// </summary>
     public void WriteSettings(string json, string fileName = "settings.json") => File.WriteAllText(Path.Combine(DataFolder, fileName), json);
 
+    /// <summary>
+    /// Polls the condition every 100 ms; false when it has not held within the time.
+    /// </summary>
+    public static async Task<bool> EventuallyAsync(Func<Task<bool>> condition, int seconds)
+    {
+        for (var i = 0; i < seconds * 10; i++)
+        {
+            if (await condition())
+                return true;
+            await Task.Delay(100);
+        }
+        return false;
+    }
+
     public void Dispose()
     {
         Stop();

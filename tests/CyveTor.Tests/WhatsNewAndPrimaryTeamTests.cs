@@ -8,24 +8,13 @@ namespace CyveTor.Tests;
 
 public class WhatsNewAndPrimaryTeamTests
 {
-    private static async Task<bool> EventuallyAsync(Func<Task<bool>> condition, int seconds)
-    {
-        for (var i = 0; i < seconds * 10; i++)
-        {
-            if (await condition())
-                return true;
-            await Task.Delay(100);
-        }
-        return false;
-    }
-
     [Fact]
     public async Task ANewAccountHasTheCurrentReleaseNotesMarkedAsSeen()
     {
         using var server = new TestServer();
         await server.Client(@"DOMAIN\admin").GetAsync("ui-api/license");
         var userFile = Path.Combine(server.DataFolder, "settings.user.1.json");
-        Assert.True(await EventuallyAsync(() => Task.FromResult(File.Exists(userFile)), 5));
+        Assert.True(await TestServer.EventuallyAsync(() => Task.FromResult(File.Exists(userFile)), 5));
         Assert.Contains("\"seenVersion\": \"2026.3\"", File.ReadAllText(userFile));
 
         File.Delete(userFile);
@@ -57,10 +46,10 @@ public class WhatsNewAndPrimaryTeamTests
         async Task<(int?, int?)> PrimaryTeams() =>
             ((await server.Get<IUserDatabase>().GetUserAsync(anna.UserId))!.PrimaryTeamId, (await server.Get<IUserDatabase>().GetUserAsync(ben.UserId))!.PrimaryTeamId);
 
-        Assert.True(await EventuallyAsync(async () => await PrimaryTeams() == (2, 2), 15));
+        Assert.True(await TestServer.EventuallyAsync(async () => await PrimaryTeams() == (2, 2), 15));
 
         await server.Get<TeamDatabase>().SaveAsync(plain with { Members = [new TeamMember(anna.UserId, null)] });
-        Assert.True(await EventuallyAsync(async () => await PrimaryTeams() == (2, 3), 3));
+        Assert.True(await TestServer.EventuallyAsync(async () => await PrimaryTeams() == (2, 3), 3));
 
         await server.Get<IEnumerable<IStartupService>>().OfType<PrimaryTeamsStartupService>().Single().StopAsync(default);
         await server.Get<TeamDatabase>().SaveAsync(plain with { Members = [] });
