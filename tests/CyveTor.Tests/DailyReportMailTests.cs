@@ -121,7 +121,8 @@ public class DailyReportMailTests
         await db.SaveAsync(new Leave("l1", alice, "holiday", monday, monday, null));
         await db.SaveAsync(new Leave("l2", alice, "holiday", monday.AddDays(8), monday.AddDays(9), "Trip"));
         await AddTimelineAsync(server, alice, "alice-pc", "ComputerUsage",
-            Activity("code.exe", friday, "22:00", friday.AddDays(1), "02:00"),
+            Activity("code.exe", friday, "22:00", friday, "23:00", workplace: "office"),
+            Activity("code.exe", friday, "23:00", friday.AddDays(1), "02:00", workplace: "remote"),
             Activity("code.exe", monday, "02:00", monday, "03:00"),
             Activity("code.exe", monday, "05:00", monday, "07:00"));
 
@@ -129,7 +130,7 @@ public class DailyReportMailTests
 
         var (current, previous) = (report!.GetComparisonData().CurrentDay, report.GetComparisonData().PreviousWorkDay);
         Assert.Equal((TimeSpanSeconds.FromMinutes(120), TimeSpan.FromHours(1), TimeSpan.FromHours(3)), (current.Overtime!.Value, current.Started!.Value, current.Ended!.Value));
-        Assert.Equal((TimeSpanSeconds.FromMinutes(-240), TimeSpan.FromHours(18), TimeSpan.FromHours(22)), (previous.Overtime!.Value, previous.Started!.Value, previous.Ended!.Value));
+        Assert.Equal((TimeSpanSeconds.FromMinutes(-240), TimeSpan.FromHours(18), TimeSpan.FromHours(22), (int?)75), (previous.Overtime!.Value, previous.Started!.Value, previous.Ended!.Value, previous.RemotePercentage));
         var totals = report.GetWeekMonthOvertimeAndTotalHours();
         Assert.Equal((TimeSpanSeconds.FromMinutes(120), TimeSpanSeconds.FromMinutes(180), TimeSpanSeconds.FromMinutes(180)), (totals.WeeklyOvertimeBalance, totals.MonthlyOvertimeBalance, totals.MonthlyTotalHours));
         Assert.Equal(new PersonalReportUpcomingLeave("holiday", monday.AddDays(8), monday.AddDays(9), "Trip"), report.GetUpcomingUserLeave());

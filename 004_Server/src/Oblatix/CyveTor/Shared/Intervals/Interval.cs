@@ -9,7 +9,7 @@ public record Interval<T>(T Start, T End);
 /// </summary>
 public record TimeOnlyInterval(TimeOnly Start, TimeOnly End)
 {
-    public TimeSpan Duration => End >= Start ? End - Start : End - Start + TimeSpan.FromDays(1);
+    public TimeSpan Duration => End - Start;
 }
 
 public static class Interval
