@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Security.Claims;
 using System.Text.Json;
@@ -11,7 +10,6 @@ using Oblatix.CyveTor.Server.Authentication.MultiMethod;
 using Oblatix.CyveTor.Server.Database.Locking;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
 using Oblatix.CyveTor.Shared.AppSettings;
-using Oblatix.CyveTor.Shared.DocumentDb;
 using OpenIddict.Abstractions;
 
 namespace CyveTor.Tests;
@@ -55,26 +53,18 @@ public class ServerServicesTests
     }
 
     [Fact]
-    public async Task FreeInstallationWebCatKeyIsTheSignedTagOnceAWebCatDocumentExists()
+    public async Task TrialWebCatKeyIsTheSignedTagOfTheDayTheDatabaseWasSetUp()
     {
         using var server = new TestServer();
-        (await server.Client(@"DOMAIN\admin").PostAsJsonAsync("ui-api/license", new { licenseType = "trial" })).EnsureSuccessStatusCode();
         Assert.Null(await server.Get<IWebCatApiKeyProvider>().GetHashedApiKeyAsync());
-
-        var updated = new DateTime(2024, 5, 2, 23, 30, 0, DateTimeKind.Utc);
-        await using (var connection = await server.Get<DocumentDatabase>().OpenAsync())
-        {
-            var insert = connection.CreateCommand();
-            insert.CommandText = "INSERT INTO documents (document_type, id, updated_utc_time, content) VALUES ($type, 'webcat', $updated, '{}')";
-            insert.Parameters.AddWithValue("$type", @"ApiKeyProvider\WebCat");
-            insert.Parameters.AddWithValue("$updated", updated.ToString("O"));
-            await insert.ExecuteNonQueryAsync();
-        }
+        await server.ApplyTrialAsync();
+        var tag = await server.Get<IWebCatApiKeyProvider>().GetHashedApiKeyAsync();
         server.Stop();
 
-        var tag = (await server.Get<IWebCatApiKeyProvider>().GetHashedApiKeyAsync())!.Split('.');
-        Assert.Equal(DateOnly.FromDateTime(updated).DayNumber, BitConverter.ToInt32(Convert.FromBase64String(tag[0])));
-        Assert.Equal(32, Convert.FromBase64String(tag[1]).Length);
+        Assert.Equal(tag, await server.Get<IWebCatApiKeyProvider>().GetHashedApiKeyAsync());
+        var parts = tag!.Split('.');
+        Assert.Equal(DateOnly.FromDateTime(DateTime.UtcNow).DayNumber, BitConverter.ToInt32(Convert.FromBase64String(parts[0])));
+        Assert.Equal(32, Convert.FromBase64String(parts[1]).Length);
     }
 
     [Fact]

@@ -28,6 +28,9 @@ public class DatabaseInitializer(
             await ExecuteAsync(connection,
                 "CREATE TABLE IF NOT EXISTS documents (document_type TEXT NOT NULL, id TEXT NOT NULL, owner TEXT, document_index TEXT, " +
                 "timestamp TEXT, updated_utc_time TEXT NOT NULL, content TEXT, PRIMARY KEY (document_type, id))", cancellationToken);
+            // The WebCat key of a server without a licence key is signed from the age of this record.
+            await ExecuteAsync(connection, "INSERT OR IGNORE INTO documents (document_type, id, updated_utc_time) VALUES ($type, $id, $updated)", cancellationToken,
+                ("$type", @"ApiKeyProvider\WebCat"), ("$id", "database"), ("$updated", DateTime.UtcNow.ToString("O")));
             foreach (var database in documentDatabases)
                 database.Configure();
         }
