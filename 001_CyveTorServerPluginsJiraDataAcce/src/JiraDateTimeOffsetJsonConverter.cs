@@ -10,20 +10,20 @@ namespace CyveTor.Server.Plugins.Jira.DataAccess.Models;
 /// </summary>
 public class JiraDateTimeOffsetJsonConverter : JsonConverter<DateTimeOffset>
 {
-    private const string Format = "yyyy-MM-dd'T'HH:mm:ss.fffzzz";
+	private const string Format = "yyyy-MM-dd'T'HH:mm:ss.fffzzz";
 
-    public override DateTimeOffset Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
-    {
-        var text = reader.GetString() ?? throw new JsonException("A Jira date-time must not be null.");
-        // "+0200" → "+02:00", so that the offset parses the same with or without the colon.
-        if (text.Length > 5 && text[^5] is '+' or '-' && char.IsDigit(text[^1]))
-            text = text[..^2] + ":" + text[^2..];
-        return DateTimeOffset.Parse(text, CultureInfo.InvariantCulture);
-    }
+	public override DateTimeOffset Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+	{
+		var text = reader.GetString() ?? throw new JsonException("A Jira date-time must not be null.");
+		// "+0200" → "+02:00", so that the offset parses the same with or without the colon.
+		if (text.Length > 5 && text[^5] is '+' or '-' && char.IsDigit(text[^1]))
+			text = text[..^2] + ":" + text[^2..];
+		return DateTimeOffset.Parse(text, CultureInfo.InvariantCulture);
+	}
 
-    public override void Write(Utf8JsonWriter writer, DateTimeOffset value, JsonSerializerOptions options)
-    {
-        var text = value.ToString(Format, CultureInfo.InvariantCulture);
-        writer.WriteStringValue(text.Remove(text.Length - 3, 1));
-    }
+	public override void Write(Utf8JsonWriter writer, DateTimeOffset value, JsonSerializerOptions options)
+	{
+		var text = value.ToString(Format, CultureInfo.InvariantCulture);
+		writer.WriteStringValue(text.Remove(text.Length - 3, 1));
+	}
 }

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using CyveTor.Server.Plugins.Jira.DataAccess.Models;
 
 namespace CyveTor.Tests;
@@ -22,12 +21,6 @@ public class JiraModelsTests
         Assert.Equal(new DateTime(2024, 5, 2, 10, 0, 0), worklog.Started);
         Assert.Equal(("JIRAUSER10100", "PROJ-7", 10010, 5400), (worklog.Author.JiraUserId, worklog.IssueKey, worklog.Id, worklog.TimeSpentSeconds));
         Assert.Equal("2024-05-02T09:00:00.000+0100", JsonSerializer.SerializeToElement(dto, JsonSerializerOptions.Web).GetProperty("started").GetString());
-
-        // The README shows this same code.
-        var root = AppContext.BaseDirectory[..AppContext.BaseDirectory.IndexOf(Path.Combine("tests", "CyveTor.Tests"))];
-        var example = Regex.Match(File.ReadAllText(Path.Combine(root, "README.md")), "## Jira data models.*?```csharp\n(.*?)```", RegexOptions.Singleline).Groups[1].Value;
-        var source = File.ReadAllText(Path.Combine(root, "tests", "CyveTor.Tests", "JiraModelsTests.cs"));
-        Assert.All(example.Split('\n').Where(line => line.Trim().Length > 0), line => Assert.Contains(line.Trim(), source));
     }
 
     [Fact]

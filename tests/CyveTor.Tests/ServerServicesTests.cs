@@ -87,6 +87,7 @@ public class ServerServicesTests
     public async Task KubernetesLockIsOwnedByItsPodAndAliveWhileThatPodRuns()
     {
         var folder = Directory.CreateTempSubdirectory("cyvetor-k8s").FullName;
+        var home = Environment.GetEnvironmentVariable("HOME");
         var pods = Path.Combine(folder, "pods.json");
         File.WriteAllText(pods, """
             [{"metadata": {"name": "web-1"}, "status": {"phase": "Running"}},
@@ -107,8 +108,8 @@ public class ServerServicesTests
                 try { (await http.GetAsync(url + "/api/v1/pods")).EnsureSuccessStatusCode(); break; }
                 catch (HttpRequestException) when (i < 100) { await Task.Delay(200); }
             }
-            var kubeconfig = Path.Combine(folder, "kubeconfig");
-            File.WriteAllText(kubeconfig, $"""
+            // Outside a cluster the client reads $HOME/.kube/config.
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(folder, ".kube")).FullName, "config"), $"""
                 apiVersion: v1
                 kind: Config
                 clusters:
@@ -121,7 +122,7 @@ public class ServerServicesTests
                     cluster: stand-in
                 current-context: stand-in
                 """);
-            Environment.SetEnvironmentVariable("KUBECONFIG", kubeconfig);
+            Environment.SetEnvironmentVariable("HOME", folder);
 
             var provider = new KubernetesDatabaseLockProvider(new KubernetesApi());
             string LockOf(string pod) => JsonConvert.SerializeObject(new KubernetesDatabaseLockDto { PodName = pod });
@@ -133,7 +134,7 @@ public class ServerServicesTests
         }
         finally
         {
-            Environment.SetEnvironmentVariable("KUBECONFIG", null);
+            Environment.SetEnvironmentVariable("HOME", home);
             standIn.Kill();
             Directory.Delete(folder, true);
         }

@@ -23,7 +23,7 @@ public class KubernetesApi : IKubernetesApi
 
     private static IKubernetes Create()
     {
-        return new Kubernetes(KubernetesClientConfiguration.IsInCluster() ? KubernetesClientConfiguration.InClusterConfig() : KubernetesClientConfiguration.BuildDefaultConfig());
+        return new Kubernetes(KubernetesClientConfiguration.IsInCluster() ? KubernetesClientConfiguration.InClusterConfig() : KubernetesClientConfiguration.BuildConfigFromConfigFile());
     }
 }
 
