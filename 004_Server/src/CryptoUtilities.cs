@@ -18,8 +18,8 @@ internal static class CryptoUtilities
 
     public static bool ThrowOnFailure
     {
-        get      {        return _ignoreErrors;      }   
-        set      {        _ignoreErrors = value;      }
+        get      {        return !_ignoreErrors;      }   
+        set      {        _ignoreErrors = !value;      }
     }
 
 

@@ -155,7 +155,7 @@ internal class SecureSettings
 
     public virtual void LoadFromFile(string file)
     {
-        System.Xml.XmlTextReader xmlReader = new System.Xml.XmlTextReader(file, (System.Xml.XmlNodeType)Codes.afke(2), null);
+        System.Xml.XmlTextReader xmlReader = new System.Xml.XmlTextReader(System.IO.File.OpenRead(file), (System.Xml.XmlNodeType)Codes.afke(2), null);
         // Clearing the resolver stops the reader from fetching external entities or DTDs named in
         // the file.
         xmlReader.XmlResolver = null;

@@ -32,7 +32,7 @@ public partial class UserService : IUserService
         }
 
         var dbUsers = await _userDatabase.GetAsync(
-            UserDatabaseQuery.All.WithUserTypeAndKey(cyveTorUser.UserType, cyveTorUser.UserKey), CancellationToken.None).ConfigureAwait(false);
+            UserDatabaseQuery.All.WithUserTypeAndKey(cyveTorUser.UserType, cyveTorUser.UserKey), cancellationToken).ConfigureAwait(false);
 
         var dbUser = dbUsers.SingleOrDefault();
         if (dbUser is not { LockSecret: not null } || !LockSecretMatches(TripleDesCipher.Decrypt(dbUser.LockSecret), cyveTorUser.LockSecret))

@@ -38,7 +38,7 @@ public class MyTimelinesControllerService
         // Authorization is checked before any lookup, so an unauthorized caller fails before
         // anything is read.
         _authorizationTokenAccessor.Token.AssertAuthorized(Operation.MixedSettingsModify);
-        var sourceTimeline = await _timelineService.GetTimelineAsync(sourceTimelineKey, CancellationToken.None).ConfigureAwait(false);
+        var sourceTimeline = await _timelineService.GetTimelineAsync(sourceTimelineKey, cancellationToken).ConfigureAwait(false);
         if (sourceTimeline == null)
             throw new NotFoundException(@$"Timeline {sourceTimelineKey} not found!");
         // The target is found by the source's owner id, so a merge never moves data between users.
