@@ -8,6 +8,7 @@ using MimeKit;
 using Oblatix.CyveTor.Server.LeaveOfAbsence;
 using Oblatix.CyveTor.Server.Mailing.SummaryReportMail.Personal.Daily.Report;
 using Oblatix.CyveTor.Server.Mailing.SummaryReportMail.Personal.Daily.Report.ReportData;
+using Oblatix.CyveTor.Server.Workplaces;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.DocumentDb;
 using Oblatix.CyveTor.Shared.ProductivityAndCategories.Database;
@@ -134,6 +135,9 @@ public class DailyReportMailTests
         var totals = report.GetWeekMonthOvertimeAndTotalHours();
         Assert.Equal((TimeSpanSeconds.FromMinutes(120), TimeSpanSeconds.FromMinutes(180), TimeSpanSeconds.FromMinutes(180)), (totals.WeeklyOvertimeBalance, totals.MonthlyOvertimeBalance, totals.MonthlyTotalHours));
         Assert.Equal(new PersonalReportUpcomingLeave("holiday", monday.AddDays(8), monday.AddDays(9), "Trip"), report.GetUpcomingUserLeave());
+
+        var workplaceDay = Assert.Single(await server.Get<DayWorkplaceSummaryReader>().GetAsync(["alice-pc"], friday, friday, new DayStartShift(TimeSpan.FromHours(1)), CancellationToken.None));
+        Assert.Equal((friday, TimeSpan.FromHours(2)), (workplaceDay.Date, workplaceDay.Times["remote"]));
     }
 
     private static string Text(string html) =>

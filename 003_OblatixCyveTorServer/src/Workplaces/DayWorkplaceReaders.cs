@@ -19,7 +19,7 @@ public class DayWorkplaceIntervalsReader(IActivityReader activityReader)
 	{
 		var activities = await activityReader.GetWorkplaceActivitiesAsync(timelineKeys, from, to, dayStartShift, cancellationToken)
 			.ToArrayAsync(cancellationToken).ConfigureAwait(false);
-		return activities.Where(a => a.Date >= from && a.Date <= to)
+		return activities
 			.GroupBy(a => (a.Date, a.Workplace))
 			.Select(g => new DayWorkplaceIntervals(g.Key.Date, g.Key.Workplace, g.Select(a => ToTimes(a, dayStartShift)).JoinIntervals()
 				.Select(i => new TimeOnlyInterval(TimeOnly.FromDateTime((DateTime)i.Start), TimeOnly.FromDateTime((DateTime)i.End)))

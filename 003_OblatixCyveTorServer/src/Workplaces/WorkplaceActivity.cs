@@ -28,7 +28,7 @@ public static class WorkplaceActivityReaderExtensions
 			var activityInterval = Interval.Create((DateTimeSeconds)reportActivity.StartTime.DateTime, (DateTimeSeconds)reportActivity.EndTime.DateTime);
 			// Split pieces falling outside the requested shifted days are dropped, since an
 			// activity may extend past the queried range.
-			foreach (var (date, interval) in activityInterval.GetTimeIntervalsByShiftedDay(dayStartShift).Where(ti => ti.Key >= realDayStartTime.Date && ti.Key <= realDayEndTime.Date))
+			foreach (var (date, interval) in activityInterval.GetTimeIntervalsByShiftedDay(dayStartShift).Where(ti => ti.Key >= from && ti.Key <= to))
 				yield return new WorkplaceActivity(workplace, date, interval);
 		}
 	}
