@@ -108,12 +108,12 @@ namespace Oblatix.CyveTor.Server.Users
 		{
 			using (Profiler.Task("UserService.LockUserAsync"))
 			{
-				var cyveTorUser2 = (CyveTorUser)user;
-				if (string.IsNullOrEmpty(cyveTorUser2.LockSecret))
+				var cyveTorUser = (CyveTorUser)user;
+				if (string.IsNullOrEmpty(cyveTorUser.LockSecret))
 					throw new ArgumentException("LockUser arguments are missing.");
 
 				var databaseQuery = UserDatabaseQuery.All
-					.WithUserTypeAndKey(cyveTorUser2.UserType, cyveTorUser2.UserKey);
+					.WithUserTypeAndKey(cyveTorUser.UserType, cyveTorUser.UserKey);
 
 				var users = await _userDatabase
 					.GetAsync(databaseQuery, cancellationToken)
@@ -123,7 +123,7 @@ namespace Oblatix.CyveTor.Server.Users
 				if (serverUser == null)
 					return null;
 
-				var lockedUser = serverUser.Lock(TripleDesCipher.Encrypt(cyveTorUser2.LockSecret));
+				var lockedUser = serverUser.Lock(TripleDesCipher.Encrypt(cyveTorUser.LockSecret));
 				return await _userDatabase
 					.SaveAsync(lockedUser, cancellationToken)
 					.ConfigureAwait(false);
