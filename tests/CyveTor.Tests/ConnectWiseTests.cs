@@ -29,7 +29,7 @@ public class ConnectWiseTests
         var data = Data();
         await using var standIn = await StandIn.StartAsync(data);
         using var server = new TestServer();
-        var privateKey = server.Get<IE>().Encrypt("private-key");
+        var privateKey = server.Get<IEncryptor>().Encrypt("private-key");
         server.Stop();
         server.WriteSettings(new JsonObject { ["connectWise"] = Connection(standIn.Url, privateKey) }.ToJsonString());
 
@@ -68,7 +68,7 @@ public class ConnectWiseTests
         var user = Assert.Single(await server.Get<IUserDatabase>().GetAllUsersAsync());
         using (var settings = await server.Get<GlobalAppSettings>().GetUpdaterAsync(SettingsScopes.User(user.UserId)))
         {
-            settings.Update("connectWise", Connection(standIn.Url, server.Get<IE>().Encrypt("wrong-key")));
+            settings.Update("connectWise", Connection(standIn.Url, server.Get<IEncryptor>().Encrypt("wrong-key")));
             await settings.CommitAsync();
         }
         var logs = new LogCollector();

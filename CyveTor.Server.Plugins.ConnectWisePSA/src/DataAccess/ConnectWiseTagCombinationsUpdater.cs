@@ -34,7 +34,7 @@ namespace CyveTor.Server.Plugins.ConnectWisePSA.DataAccess
         private readonly IUserDatabase _userDatabase;
         private readonly IUserContextScopeFactory _userContextScopeFactory;
         private readonly UserContextFactory _userContextFactory;
-        private readonly IE _ie;
+        private readonly IEncryptor _encryptor;
         private readonly TagCombinationsCache _tagCombinationsCache;
         private readonly ITagCombinationStore _tagCombinationStore;
         private readonly IUserAccessor _userAccessor;
@@ -48,7 +48,7 @@ namespace CyveTor.Server.Plugins.ConnectWisePSA.DataAccess
             IUserDatabase userDatabase,
             IUserContextScopeFactory userContextScopeFactory,
             UserContextFactory userContextFactory,
-            IE ie,
+            IEncryptor encryptor,
             TagCombinationsCache tagCombinationsCache,
             ITagCombinationStore tagCombinationStore,
             IUserAccessor userAccessor,
@@ -60,7 +60,7 @@ namespace CyveTor.Server.Plugins.ConnectWisePSA.DataAccess
             _userDatabase = userDatabase;
             _userContextScopeFactory = userContextScopeFactory;
             _userContextFactory = userContextFactory;
-            _ie = ie;
+            _encryptor = encryptor;
             _tagCombinationsCache = tagCombinationsCache;
             _tagCombinationStore = tagCombinationStore;
             _userAccessor = userAccessor;
@@ -113,7 +113,7 @@ namespace CyveTor.Server.Plugins.ConnectWisePSA.DataAccess
                     {
                         var appSettings = _appSettings.GetSnapshot(SettingsScopes.User(user.UserId));
 
-                        var connectWiseConfiguration = appSettings.GetConnectWiseConfiguration(_ie);
+                        var connectWiseConfiguration = appSettings.GetConnectWiseConfiguration(_encryptor);
 
                         // Users without a private key have nothing to fetch and are skipped
                         // without creating a user context.
@@ -148,7 +148,7 @@ namespace CyveTor.Server.Plugins.ConnectWisePSA.DataAccess
                 {
                     var appSettings = _appSettings.GetSnapshot();
 
-                    var connectWiseConfiguration = appSettings.GetConnectWiseConfiguration(_ie);
+                    var connectWiseConfiguration = appSettings.GetConnectWiseConfiguration(_encryptor);
 
                     if (connectWiseConfiguration?.PrivateKey != null)
                     {
@@ -168,7 +168,7 @@ namespace CyveTor.Server.Plugins.ConnectWisePSA.DataAccess
             var appSettings = _appSettings.GetSnapshot();
 
             var connectWiseConfiguration = ConnectWiseSdkConfigurationProvider
-                .CreateConnectWiseApiConfigurationFromSettings(appSettings, _ie);
+                .CreateConnectWiseApiConfigurationFromSettings(appSettings, _encryptor);
 
             var maxTicketCount = appSettings.GetConnectWiseMaxTicketCount();
 
@@ -269,7 +269,7 @@ namespace CyveTor.Server.Plugins.ConnectWisePSA.DataAccess
             var appSettings = _appSettings.GetSnapshot();
 
             var connectWiseConfiguration = ConnectWiseSdkConfigurationProvider
-                .CreateConnectWiseApiConfigurationFromSettings(appSettings, _ie);
+                .CreateConnectWiseApiConfigurationFromSettings(appSettings, _encryptor);
 
             var connectWiseSettings = appSettings.GetConnectWiseSettings();
 

@@ -18,7 +18,7 @@ public record ConnectWiseSettings(string SiteUrl, int ResolvedWithinDays, TimeSp
 
 /// <summary>
 /// Settings under "connectWise.": siteUrl (without it there are no ConnectWise settings),
-/// companyId, publicKey, privateKey (encrypted with <see cref="IE"/>), clientId, resolvedWithinDays,
+/// companyId, publicKey, privateKey (encrypted with <see cref="IEncryptor"/>), clientId, resolvedWithinDays,
 /// maxTicketCount, updateIntervalMinutes, fullUpdateIntervalMinutes.
 /// </summary>
 public static class ConnectWiseSettingsExtensions
@@ -32,13 +32,13 @@ public static class ConnectWiseSettingsExtensions
                 TimeSpan.FromMinutes(snapshot.Get<int?>("connectWise.fullUpdateIntervalMinutes") ?? 60))
             : null;
 
-    public static ConnectWiseConfiguration? GetConnectWiseConfiguration(this IGlobalAppSettingsSnapshot snapshot, IE ie) =>
+    public static ConnectWiseConfiguration? GetConnectWiseConfiguration(this IGlobalAppSettingsSnapshot snapshot, IEncryptor encryptor) =>
         snapshot.GetConnectWiseSettings() is { } settings
             ? new ConnectWiseConfiguration(
                 settings.SiteUrl,
                 snapshot.Get<string>("connectWise.companyId"),
                 snapshot.Get<string>("connectWise.publicKey"),
-                snapshot.Get<string>("connectWise.privateKey") is { Length: > 0 } privateKey ? ie.Decrypt(privateKey) : null,
+                snapshot.Get<string>("connectWise.privateKey") is { Length: > 0 } privateKey ? encryptor.Decrypt(privateKey) : null,
                 snapshot.Get<string>("connectWise.clientId"))
             : null;
 
@@ -54,8 +54,8 @@ public static class ConnectWiseSdkConfigurationProvider
     /// <summary>
     /// The SDK's configuration from the settings; null when there are no ConnectWise settings.
     /// </summary>
-    public static Configuration? CreateConnectWiseApiConfigurationFromSettings(IGlobalAppSettingsSnapshot snapshot, IE ie) =>
-        snapshot.GetConnectWiseConfiguration(ie) is { } configuration
+    public static Configuration? CreateConnectWiseApiConfigurationFromSettings(IGlobalAppSettingsSnapshot snapshot, IEncryptor encryptor) =>
+        snapshot.GetConnectWiseConfiguration(encryptor) is { } configuration
             ? new Configuration
             {
                 SiteUrl = configuration.SiteUrl,

@@ -103,7 +103,7 @@ public class ServerModule(IConfiguration configuration, string dataFolder, IEnum
         builder.RegisterType<WindowsDirectorySearch>().As<IWindowsDirectorySearch>().SingleInstance();
         builder.RegisterType<PasswordHasher>().SingleInstance();
         builder.RegisterType<TokenGenerator>().SingleInstance();
-        builder.RegisterType<TripleDesE>().As<IE>().SingleInstance();
+        builder.RegisterType<TripleDesEncryptor>().As<IEncryptor>().SingleInstance();
         builder.RegisterType<LicenseDataProvider>().SingleInstance();
         builder.RegisterType<LicenseProvider>().SingleInstance();
         builder.RegisterType<LicenseWriter>().SingleInstance();
