@@ -331,12 +331,12 @@ namespace CyveTor.Server.Plugins.ConnectWisePSA.DataAccess
             foreach (var projectTicket in projectTickets)
             {
                 var ticketKey = new TicketKey(projectTicket.Id, TicketType.ProjectTicket);
-                var s = ConnectWiseTagFormatter.CreateProjectTicketTag(projectTicket);
+                var tags = ConnectWiseTagFormatter.CreateProjectTicketTag(projectTicket);
 
                 // An item with the same key in the same input array is replaced by the later one.
                 // The owner id may be null.
                 tagCombinationsByIds[ticketKey] = new StoredTagCombination(
-                    s,
+                    tags,
                     null,
                     new ConnectWiseTagCombinationCustomData(
                         projectTicket.Id,
@@ -347,10 +347,10 @@ namespace CyveTor.Server.Plugins.ConnectWisePSA.DataAccess
             foreach (var serviceTicket in serviceTickets)
             {
                 var ticketKey = new TicketKey(serviceTicket.Id, TicketType.ServiceTicket);
-                var s1 = ConnectWiseTagFormatter.CreateServiceTicketTag(serviceTicket);
+                var tags = ConnectWiseTagFormatter.CreateServiceTicketTag(serviceTicket);
 
                 tagCombinationsByIds[ticketKey] = new StoredTagCombination(
-                    s1,
+                    tags,
                     null,
                     new ConnectWiseTagCombinationCustomData(
                         serviceTicket.Id,
@@ -361,11 +361,11 @@ namespace CyveTor.Server.Plugins.ConnectWisePSA.DataAccess
             foreach (var chargeCode in chargeCodes)
             {
                 var ticketKey = new TicketKey(chargeCode.Id, TicketType.ChargeCode);
-                var s2 = ConnectWiseTagFormatter.CreateChargeCodeTag(chargeCode);
+                var tags = ConnectWiseTagFormatter.CreateChargeCodeTag(chargeCode);
 
                 // Charge codes are stored with no owner id.
                 tagCombinationsByIds[ticketKey] = new StoredTagCombination(
-                    s2,
+                    tags,
                     null,
                     new ConnectWiseTagCombinationCustomData(chargeCode.Id, TicketType.ChargeCode,
                         null).ToDotNetJson(JsonOptions.Default));
