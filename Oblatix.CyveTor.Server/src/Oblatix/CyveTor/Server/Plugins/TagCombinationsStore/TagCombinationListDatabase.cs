@@ -61,7 +61,7 @@ public class TagCombinationListDatabase : IDocumentDatabase
 
         // The lock covers the read and the following create or update, so two concurrent saves
         // cannot both see "missing" and both create.
-        using var _2 = await _updateLock.LockAsync($"{pluginId}/{Tenant.UserId}", cancellationToken).ConfigureAwait(false);
+        using var listLock = await _updateLock.LockAsync($"{pluginId}/{Tenant.UserId}", cancellationToken).ConfigureAwait(false);
 
         var tenant = Tenant.UserId;
 
@@ -72,10 +72,10 @@ public class TagCombinationListDatabase : IDocumentDatabase
         // A list without a timestamp has never been stored, so it is created rather than updated.
         if (existingTagCombinationList?.Timestamp is null)
         {
-            var document1 = await _documentDatabase.CreateAsync(
+            var createdDocument = await _documentDatabase.CreateAsync(
                 TagCombinationListWithContent.CreateNew(pluginId, content, eTag).CreateDocument(tenant),
                 cancellationToken).ConfigureAwait(false);
-            return document1.CreateFromDocument();
+            return createdDocument.CreateFromDocument();
         }
 
         // The read already filters on the current user, so this only trips if the tenant's user id
@@ -91,9 +91,9 @@ public class TagCombinationListDatabase : IDocumentDatabase
             ETag = eTag,
             UpdatedUtcTime = _timeProvider.GetUtcDateTimeNow()
         };
-        var document2 = await _documentDatabase.UpdateAsync(updatedList.CreateDocument(tenant), cancellationToken).ConfigureAwait(false);
+        var updatedDocument = await _documentDatabase.UpdateAsync(updatedList.CreateDocument(tenant), cancellationToken).ConfigureAwait(false);
 
-        return document2.CreateFromDocument();
+        return updatedDocument.CreateFromDocument();
     }
 
     public async Task DeleteAsync(string pluginId, CancellationToken cancellationToken = default)
@@ -102,7 +102,7 @@ public class TagCombinationListDatabase : IDocumentDatabase
 
         // Same key as SaveContentAsync, so a delete cannot interleave with a save of the same
         // list.
-        using var _2 = await _updateLock.LockAsync($"{pluginId}/{Tenant.UserId}", cancellationToken).ConfigureAwait(false);
+        using var listLock = await _updateLock.LockAsync($"{pluginId}/{Tenant.UserId}", cancellationToken).ConfigureAwait(false);
 
         var existingTagCombinationList = await GetContentAsync(pluginId, cancellationToken).ConfigureAwait(false);
 
@@ -131,7 +131,7 @@ public class TagCombinationListDatabase : IDocumentDatabase
                      TagCombinationListDocument.GetPluginIdFromComputedIndex(d.Index) == pluginId,
                 cancellationToken).ConfigureAwait(false);
 
-        return document == null ? null : TagCombinationListDocument.GetETagComputedIndex(document.Index);
+        return document == null ? null : TagCombinationListDocument.GetETagFromComputedIndex(document.Index);
     }
 
     public async Task DeleteAllForTenantAsync(CancellationToken cancellationToken = default)
@@ -179,7 +179,7 @@ public class TagCombinationListDatabase : IDocumentDatabase
                     // Rebuilds the owner, plugin id and ETag from metadata alone, so metadata
                     // reads produce usable documents without content.
                     d.OwnerId = dm.Owner != null ? Convert.ToInt32(dm.Owner) : null;
-                    d.ETag = TagCombinationListDocument.GetETagComputedIndex(dm.Index);
+                    d.ETag = TagCombinationListDocument.GetETagFromComputedIndex(dm.Index);
                     d.PluginId = TagCombinationListDocument.GetPluginIdFromComputedIndex(dm.Index);
                     d.Timestamp  = dm.Timestamp;
                     d.UpdatedUtcTime = dm.UpdatedUtcTime;

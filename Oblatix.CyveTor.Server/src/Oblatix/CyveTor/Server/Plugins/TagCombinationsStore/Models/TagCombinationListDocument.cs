@@ -21,7 +21,7 @@ public class TagCombinationListDocument
 
     public static string? GetPluginIdFromComputedIndex(string? index) => index?.Split(IndexSeparator, 2)[0];
 
-    public static string? GetETagComputedIndex(string? index) =>
+    public static string? GetETagFromComputedIndex(string? index) =>
         index?.Split(IndexSeparator, 2) is [_, { Length: > 0 } eTag] ? eTag : null;
 
     public TagCombinationListWithContent CreateFromDocument() =>
