@@ -57,7 +57,7 @@ public class MultiMethodCredentialProvider
 			{
 				if (_keys == null)
 				{
-					string? text = _settings.GetSnapshot().Get<string>("keys.authorizationServer");
+					string? text = _settings.GetSnapshot().Get<string>(KeysSettingName);
 					// A missing or unparseable setting falls through to generating new keys, which
 					// replace the stored value.
 					if (text != null)
@@ -146,10 +146,10 @@ public class MultiMethodCredentialProvider
 		jsonWebKeySet.Keys.Add(ToJsonWebKey(keys.EncryptionKey, "enc"));
 		jsonWebKeySet.Keys.Add(ToJsonWebKey(keys.SigningKey, "sig"));
 		// The set is encrypted before it is written to settings.
-		string v = TripleDesCipher.Encrypt(JsonSerializer.Serialize(jsonWebKeySet, OpenIddictSerializer.Default.JsonWebKeySet));
+		string storedKeys = TripleDesCipher.Encrypt(JsonSerializer.Serialize(jsonWebKeySet, OpenIddictSerializer.Default.JsonWebKeySet));
 		using (var updater = await _settings.GetUpdaterForGlobalScopeAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false))
 		{
-			((IGlobalAppSettingsWriter)updater).Update("keys.authorizationServer", v);
+			updater.Update(KeysSettingName, storedKeys);
 			// Nothing is saved until CommitAsync completes.
 			await updater.CommitAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 		}
