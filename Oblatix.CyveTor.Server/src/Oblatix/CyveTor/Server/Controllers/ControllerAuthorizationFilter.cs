@@ -19,10 +19,10 @@ public class ControllerAuthorizationFilter : IAuthorizationFilter
         }
         // Controllers whose class-level Route template is "privateapi" or starts with
         // "privateapi/" skip all checks below.
-        var controller = controllerActionDescriptor.ControllerTypeInfo.GetCustomAttribute<RouteAttribute>(false);
-        if (controller != null)
+        var controllerRoute = controllerActionDescriptor.ControllerTypeInfo.GetCustomAttribute<RouteAttribute>(false);
+        if (controllerRoute != null)
         {
-            if (controller.Template == "privateapi" || controller.Template.StartsWith("privateapi/"))
+            if (controllerRoute.Template == "privateapi" || controllerRoute.Template.StartsWith("privateapi/"))
             {
                 return;
             }

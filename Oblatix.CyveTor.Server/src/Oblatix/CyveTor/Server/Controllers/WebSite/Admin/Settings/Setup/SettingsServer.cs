@@ -21,7 +21,7 @@ public class SettingsServer
             Password = server.Password,
             AccessToken = null,
             RefreshToken = null,
-            SyncInterval = publishInterval == null || publishInterval == 60 ? (int?)null : publishInterval,
+            SyncInterval = publishInterval == null || publishInterval == 60 ? null : publishInterval,
             TagRefreshInterval = null,
             DefaultRequestHeaders = null,
             Timelines = server.PublishedTimelines?
@@ -40,7 +40,7 @@ public class SettingsServer
         if (server == null)
             return null;
         
-        var res = new CyveTorSettingsServer
+        return new CyveTorSettingsServer
         {
             Url = server.Url,
             Username = server.Username,
@@ -52,8 +52,6 @@ public class SettingsServer
                 TimelineType = a.SchemaName
             }).ToArray()
         };
-
-        return res;
     }
     
     public string Id { get; set; }
