@@ -58,7 +58,7 @@ public class CloudWebCatApiKeyProvider : IWebCatApiKeyProvider, IDisposable
         _appSettingsSubscription.Dispose();
     }
 
-    private void OnAppSettingsChanged(IGlobalAppSettingsSnapshot a)
+    private void OnAppSettingsChanged(IGlobalAppSettingsSnapshot snapshot)
     {
         // Only flags the cache as stale; the settings are reread lazily on the next key request
         // under the same lock.

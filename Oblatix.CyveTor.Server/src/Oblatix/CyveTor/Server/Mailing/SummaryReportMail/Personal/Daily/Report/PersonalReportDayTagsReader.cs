@@ -98,14 +98,12 @@ public class PersonalReportDayTagsReader
 
     private static string[] GetTagNames(string activityName)
     {
-        var tags = activityName.GetAllSingleTagsInSingleCasingFromTagCombination()
-                               .GetDisplayNameWithoutLabels();
-
-        return tags;
+        return activityName.GetAllSingleTagsInSingleCasingFromTagCombination()
+                           .GetDisplayNameWithoutLabels();
     }
 
-    private static IEnumerable<Interval<DateTimeSeconds>> GetTimeInDay(ActivityReportActivity a, DateOnly date, DayStartShift dayStart) =>
-        Interval.Create((DateTimeSeconds) a.StartTime.DateTime, (DateTimeSeconds) a.EndTime.DateTime)
+    private static IEnumerable<Interval<DateTimeSeconds>> GetTimeInDay(ActivityReportActivity activity, DateOnly date, DayStartShift dayStart) =>
+        Interval.Create((DateTimeSeconds) activity.StartTime.DateTime, (DateTimeSeconds) activity.EndTime.DateTime)
                 .SplitByShiftedDay(dayStart)
                 .Where(e => e.Key == date)
                 .Select(i => i.Value);
@@ -131,8 +129,8 @@ public class PersonalReportDayTagsReader
     /// Notes are grouped by exact text; each note's time is merged separately from the tag total,
     /// so two notes may sum to more than the tag.
     /// </summary>
-    private static PersonalReportDayTagNote[] GetNotes(IEnumerable<DayTagActivity> a) =>
-        a.Where(d => !string.IsNullOrWhiteSpace(d.Activity.Notes))
+    private static PersonalReportDayTagNote[] GetNotes(IEnumerable<DayTagActivity> activities) =>
+        activities.Where(d => !string.IsNullOrWhiteSpace(d.Activity.Notes))
          .GroupBy(e => e.Activity.Notes)
          .Select(g => new PersonalReportDayTagNote(g.Key!, GetTime(g.Select(c => c.TimeInDay))))
          .Where(i => i.Time >= MinimumTime)
@@ -142,21 +140,21 @@ public class PersonalReportDayTagsReader
     /// <summary>
     /// Computes total time from a list of intervals, handling overlaps by joining them first.
     /// </summary>
-    private static TimeSpanSeconds GetTime(IEnumerable<Interval<DateTimeSeconds>> a) =>
-        a.JoinIntervals()
+    private static TimeSpanSeconds GetTime(IEnumerable<Interval<DateTimeSeconds>> intervals) =>
+        intervals.JoinIntervals()
          .Select(c => (TimeSpanSeconds) ((DateTime) c.End - (DateTime) c.Start))
          .Sum();
 
-    private static string GetColor(ReportGroupList? a)
+    private static string GetColor(ReportGroupList? groupList)
     {
         // Activities without a group list get the default gray.
-        if (a == null)
+        if (groupList == null)
         {
             return DefaultColor;
         }
 
-        var color = a.Color.GetColor(
-                                     a.Groups ?? [],
+        var color = groupList.Color.GetColor(
+                                     groupList.Groups ?? [],
                                      d => d.Color,
                                      e => e.SkipColor,
                                      () => DefaultColor
