@@ -3,7 +3,7 @@ using Oblatix.CyveTor.Shared.Users;
 
 namespace CyveTor.Tests;
 
-public class FoundationTests
+public class SignInTests
 {
     [Fact]
     public async Task SignedInAdministratorReachesTheLicensePageAndTheAccountSurvivesARestart()
